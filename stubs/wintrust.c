@@ -49,7 +49,7 @@ int32_t WinVerifyTrust(void *hwnd, const void *action, WinTrustData *data)
     uint32_t magic = read32(f, pe + 24) & 0xFFFF;
     /* The data directories start 96 bytes into a PE32 optional header, 112 into a PE32+ one. */
     long dirs = pe + 24 + (magic == 0x20B ? 112 : 96);
-    int signed_pe = read32(f, 0) % 0x10000 == 0x5A4D && read32(f, pe) == 0x4550
+    int signed_pe = (read32(f, 0) & 0xFFFF) == 0x5A4D && read32(f, pe) == 0x4550
         && (magic == 0x10B || magic == 0x20B) && read32(f, dirs - 4) > 4 && read32(f, dirs + 4 * 8 + 4) != 0;
     fclose(f);
     return signed_pe ? 0 : TRUST_E_NOSIGNATURE;

@@ -11,17 +11,14 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading.Tasks;
 
-public static class Downloads
+internal static class Downloads
 {
     private static void Main(string[] args)
     {
         var listener = new TcpListener(IPAddress.Loopback, int.Parse(args[0]));
         listener.Start();
-        Serve(listener, args[1], X509Certificate2.CreateFromPemFile(args[2], args[3]));
-    }
-
-    public static void Serve(TcpListener listener, string folder, X509Certificate2 cert)
-    {
+        string folder = args[1];
+        X509Certificate2 cert = X509Certificate2.CreateFromPemFile(args[2], args[3]);
         while (true)
         {
             TcpClient client = listener.AcceptTcpClient();
