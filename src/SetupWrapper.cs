@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 
 internal static class SetupWrapper
 {
@@ -72,9 +73,10 @@ internal static class SetupWrapper
         foreach (string x in a)
         {
             if (sb.Length > 0) { sb.Append(' '); }
-            // Arguments with a space, tab or quote are wrapped in quotes and inner quotes get a
-            // backslash, so a b"c becomes "a b\"c".
-            sb.Append(x.IndexOfAny(new char[] { ' ', '\t', '"' }) >= 0 ? "\"" + x.Replace("\"", "\\\"") + "\"" : x);
+            // Arguments with a space, tab or quote are wrapped in quotes, inner quotes get a
+            // backslash and backslashes before a quote or at the end are doubled, so a b"c becomes
+            // "a b\"c" and a b\ becomes "a b\\".
+            sb.Append(x.IndexOfAny(new char[] { ' ', '\t', '"' }) >= 0 ? "\"" + Regex.Replace(Regex.Replace(x, @"(\\*)""", "$1$1\\\""), @"(\\+)$", "$1$1") + "\"" : x);
         }
         return sb.ToString();
     }

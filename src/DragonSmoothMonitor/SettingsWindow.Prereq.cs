@@ -170,8 +170,12 @@ namespace DragonSmoothMonitor
             // fails.
             File.Move(partial, path);
 
+            // The file stays open, with writes and deletes refused, from the signature check until
+            // the installer has exited, so the file that is checked is the one that runs.
+            FileStream held = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
             if (!VerifySigned(path, it.Signer))
             {
+                held.Dispose();
                 try { File.Delete(path); } catch { }
                 log("prereq-bad-signature " + it.Id);
                 return false;
@@ -183,6 +187,7 @@ namespace DragonSmoothMonitor
                 CreateNoWindow = true,
                 WindowStyle = ProcessWindowStyle.Hidden
             };
+            using (held)
             using (Process p = Process.Start(psi))
             {
                 // The timeout is 15 minutes (900,000 ms). A hung installer is killed and counted
