@@ -242,7 +242,7 @@ namespace DragonSmoothMonitor
 
         public static bool VerifySigned(string file, string signerContains)
         {
-            IntPtr pInfo = IntPtr.Zero, pData = IntPtr.Zero;
+            IntPtr pInfo = IntPtr.Zero;
             try
             {
                 var info = new WinTrustFileInfo();
@@ -278,7 +278,6 @@ namespace DragonSmoothMonitor
             finally
             {
                 if (pInfo != IntPtr.Zero) { Marshal.FreeHGlobal(pInfo); }
-                if (pData != IntPtr.Zero) { Marshal.FreeHGlobal(pData); }
             }
         }
     }
