@@ -76,7 +76,7 @@ internal static class SetupWrapper
             // Arguments with a space, tab or quote are wrapped in quotes, inner quotes get a
             // backslash and backslashes before a quote or at the end are doubled, so a b"c becomes
             // "a b\"c" and a b\ becomes "a b\\".
-            sb.Append(x.IndexOfAny(new char[] { ' ', '\t', '"' }) >= 0 ? "\"" + Regex.Replace(Regex.Replace(x, @"(\\*)""", "$1$1\\\""), @"(\\+)$", "$1$1") + "\"" : x);
+            sb.Append(x.IndexOfAny(new char[] { ' ', '\t', '"' }) >= 0 ? "\"" + Regex.Replace(Regex.Replace(x, @"(\\*)""", "$1$1\\\""), @"(\\+)\z", "$1$1") + "\"" : x);
         }
         return sb.ToString();
     }
